@@ -65,6 +65,9 @@ namespace Caver.Analyst.AssociationUtility
 
             try
             {
+                if (caverAnalystExecName.Length == 0)
+                    throw new FileNotFoundException("No caver*.exe found", execDir.FullName);
+
                 //check for extension in registry
 
                 RegistryKey extensionKey = Registry.ClassesRoot.OpenSubKey(extension);
@@ -114,8 +117,7 @@ namespace Caver.Analyst.AssociationUtility
                     handlerExecCommandKey = handlerKey.CreateSubKey("shell\\Open\\Command");
 
                 // caverAnalystExecName is already a full path, so Path.Combine returns it
-                // unchanged. If no matching exe was found, the command points at the bin folder
-                // itself.
+                // unchanged.
                 handlerExecCommandKey.SetValue("", string.Format("\"{0}\" {1}",
                     Path.Combine(execDir.FullName, caverAnalystExecName), caverAnalystExecParam));
 
@@ -131,10 +133,10 @@ namespace Caver.Analyst.AssociationUtility
         {
             RegistryKey extensionKey = Registry.ClassesRoot.OpenSubKey(extension);
 
-            // DeleteSubKey fails if the extension key has subkeys, and only HKCR-wide keys are
-            // removed.
-            if (extensionKey != null)
-                Registry.ClassesRoot.DeleteSubKey(extension);
+            // Only an extension key that points at this handler is removed, with any subkeys; only
+            // HKCR-wide keys are removed.
+            if (extensionKey != null && handlerName.Equals(extensionKey.GetValue("")))
+                Registry.ClassesRoot.DeleteSubKeyTree(extension);
 
             RegistryKey handlerKey = Registry.ClassesRoot.OpenSubKey(handlerName);
 

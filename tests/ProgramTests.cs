@@ -105,6 +105,16 @@ namespace Caver.Analyst.AssociationUtility.Tests
 
             foreach (string name in new[] { ".cws", ".cas", WORKSPACE, SCRIPT, WORKSPACE + "\\shell\\Open\\Command" })
                 Assert.Null(Value(name));
+
+            Run("");
+            Registry.ClassesRoot.CreateSubKey(".cas\\OpenWithProgids").Close();
+            using (RegistryKey extensionKey = Registry.ClassesRoot.CreateSubKey(".cws"))
+                extensionKey.SetValue("", "Other.Handler");
+            Run("-remove");
+
+            Assert.Equal("Other.Handler", Value(".cws"));
+            foreach (string name in new[] { ".cas", WORKSPACE, SCRIPT })
+                Assert.Null(Value(name));
         }
 
         [Fact]
