@@ -11,8 +11,8 @@ namespace Caver.Analyst.AssociationUtility
         private static string WORKSPACE_ICON = "analyst_workspace.ico";
         private static string SCRIPT_ICON = "analyst_script.ico";
 
-        private static string WORKSPACE_IDEF = "CAVER.Analyst.Workspace";
-        private static string SCRIPT_IDEF = "CAVER.Analyst.Script";
+        private static string WORKSPACE_HANDLER = "CAVER.Analyst.Workspace";
+        private static string SCRIPT_HANDLER = "CAVER.Analyst.Script";
 
         private static void Main(string[] args)
         {
@@ -31,8 +31,8 @@ namespace Caver.Analyst.AssociationUtility
                 switch (args[0].ToLower())
                 {
                     case "-remove":
-                        RemoveAssociation(".cws", WORKSPACE_IDEF);
-                        RemoveAssociation(".cas", SCRIPT_IDEF);
+                        RemoveAssociation(".cws", WORKSPACE_HANDLER);
+                        RemoveAssociation(".cas", SCRIPT_HANDLER);
                         break;
                 }
                 return;
@@ -52,9 +52,9 @@ namespace Caver.Analyst.AssociationUtility
 
             // %1 is replaced by the opened file's path. The quotes keep "--workspace=<path>" as
             // one argument when the path contains spaces.
-            CreateAssociation(execDir, caverAnalystExecName, "\"--workspace=%1\"", ".cws", WORKSPACE_IDEF,
+            CreateAssociation(execDir, caverAnalystExecName, "\"--workspace=%1\"", ".cws", WORKSPACE_HANDLER,
                               "CAVER Analyst workspace file", WORKSPACE_ICON);
-            CreateAssociation(execDir, caverAnalystExecName, "\"--script=%1\"", ".cas", SCRIPT_IDEF,
+            CreateAssociation(execDir, caverAnalystExecName, "\"--script=%1\"", ".cas", SCRIPT_HANDLER,
                               "CAVER Analyst script file", SCRIPT_ICON);
         }
 
